@@ -1,0 +1,9 @@
+namespace LandeRen.Foundation.Common
+{
+    /// <summary>
+    /// Categories of an <see cref="HttpClientException"/>.
+    /// </summary>
+    public enum ExceptionCategories
+    {
+    }
+}
