@@ -143,6 +143,10 @@ namespace LandeRen.Foundation.Tests
                 Assert.Equal("boom", result.Item3);
                 Assert.Equal(HttpStatusCode.InternalServerError, result.Item4.StatusCode);
             }
+            using (var server = new Server(HttpStatusCode.NotFound, "null"))
+            {
+                Assert.Equal(HttpStatusCode.NotFound, HttpClientCoreUtility.DoPost(context, Target, server.Url).Item4.StatusCode);
+            }
         }
 
         [Fact]
@@ -167,6 +171,7 @@ namespace LandeRen.Foundation.Tests
             Assert.Equal("http://host/api/items?page=2&size=10", HttpClientCoreUtility.CreateEndpoint("http://host/", "/api/items", "", query));
             Assert.Equal("http://host/api/items/list", HttpClientCoreUtility.CreateEndpoint("http://host", "/api/items", "list"));
             Assert.Equal("http://host/api/items/list?page=2&size=10", HttpClientCoreUtility.CreateEndpoint("http://host/", "/api/items", "list", query));
+            Assert.Equal("http://host/api/items?q=a%20b%26c%3Dd", HttpClientCoreUtility.CreateEndpoint("http://host", "/api/items", "", new ListDictionary { { "q", "a b&c=d" } }));
         }
 
         [Fact]

@@ -168,11 +168,11 @@ namespace LandeRen.Foundation.HttpClient
                 {
                     if (queryString.Length == 0)
                     {
-                        queryString.Append(string.Format("?{0}={1}", key, queryParams[key]));
+                        queryString.Append(string.Format("?{0}={1}", key, Uri.EscapeDataString(Convert.ToString(queryParams[key]))));
                     }
                     else
                     {
-                        queryString.Append(string.Format("&{0}={1}", key, queryParams[key]));
+                        queryString.Append(string.Format("&{0}={1}", key, Uri.EscapeDataString(Convert.ToString(queryParams[key]))));
                     }
                 }
             }
@@ -271,7 +271,7 @@ namespace LandeRen.Foundation.HttpClient
             {
                 ex = string.IsNullOrWhiteSpace(rawContent)
                     ? new HttpClientException()
-                    : JsonConvert.DeserializeObject<HttpClientException>(rawContent);
+                    : JsonConvert.DeserializeObject<HttpClientException>(rawContent) ?? new HttpClientException();
             }
             catch
             {
