@@ -1,9 +1,15 @@
+using System.Net.Http;
+using System.Threading.Tasks;
+
 namespace LandeRen.Foundation.HttpClient
 {
-    public interface IHttpClient<T1, T2>
+    public class HttpClient : IHttpClient<HttpRequestMessage, HttpResponseMessage>
     {
-        System.Threading.Tasks.Task<T2> SendAsync(T1 t);
+        private static System.Net.Http.HttpClient client = new System.Net.Http.HttpClient();
+
+        public Task<HttpResponseMessage> SendAsync(HttpRequestMessage request)
+        {
+            return client.SendAsync(request);
+        }
     }
-
-
 }

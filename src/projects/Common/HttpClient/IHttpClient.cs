@@ -1,15 +1,9 @@
-using System.Net.Http;
-using System.Threading.Tasks;
-
 namespace LandeRen.Foundation.HttpClient
 {
-    public class HttpClient : IHttpClient<HttpRequestMessage, HttpResponseMessage>
+    public interface IHttpClient<T1, T2>
     {
-        private static System.Net.Http.HttpClient client = new System.Net.Http.HttpClient();
-
-        public Task<HttpResponseMessage> SendAsync(HttpRequestMessage request)
-        {
-            return client.SendAsync(request);
-        }
+        System.Threading.Tasks.Task<T2> SendAsync(T1 t);
     }
+
+
 }
