@@ -1,8 +1,8 @@
 namespace LandeRen.Foundation.HttpClient
 {
-    public interface IHttpClient<T1, T2>
+    public interface IHttpClient<TRequest, TResponse>
     {
-        System.Threading.Tasks.Task<T2> SendAsync(T1 t);
+        System.Threading.Tasks.Task<TResponse> SendAsync(TRequest request);
     }
 
 
