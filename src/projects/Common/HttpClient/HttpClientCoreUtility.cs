@@ -117,7 +117,7 @@ namespace LandeRen.Foundation.HttpClient
             object obj = null, SOLRAZOUserAuthDetails requstingUserDetails = null)
         {
             return DoPost(requestContext, targetService, endpoint, 
-                (obj == null) ? null : new StringContent(JsonConvert.SerializeObject(obj).ToString(), Encoding.UTF8, "application/json"), 
+                (obj == null) ? null : new StringContent(JsonConvert.SerializeObject(obj), Encoding.UTF8, "application/json"), 
                 requstingUserDetails);
         } 
 
