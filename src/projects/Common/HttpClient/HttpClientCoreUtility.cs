@@ -180,7 +180,7 @@ namespace LandeRen.Foundation.HttpClient
             {
                 if (queryString != null && queryString.Length > 0)
                 {
-                    path = (baseAddress + routePrefix) + queryString.ToString();
+                    path = baseAddress + routePrefix + queryString.ToString();
                 }
                 else
                 {
@@ -191,11 +191,11 @@ namespace LandeRen.Foundation.HttpClient
             {
                 if (queryString != null && queryString.Length > 0)
                 {
-                    path = ((baseAddress + routePrefix) + "/") + actionName + queryString.ToString();
+                    path = baseAddress + routePrefix + "/" + actionName + queryString.ToString();
                 }
                 else
                 {
-                    path = ((baseAddress + routePrefix) + "/") + actionName;
+                    path = baseAddress + routePrefix + "/" + actionName;
                 }
             }
             return path;
